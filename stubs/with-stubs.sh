@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Runs a command with the stand-ins of stubs/ in place: builds the user32 and game stand-ins,
+# Runs a command with the stand-ins of stubs/ in place: builds the user32, shell and game stand-ins,
 # maps the outside services' host names to 127.0.0.1 in /etc/hosts, makes a local certificate
 # authority trusted by the system and by Mono, starts services.py on 127.0.0.1:443 (or the
 # server named by FENDANIX_STUB_SERVER), runs the command, then stops the server.
@@ -10,6 +10,7 @@ mkdir -p "$out"
 hosts="launchermeta.mojang.com resources.download.minecraft.net meta.fabricmc.net api.modrinth.com api.adoptium.net login.microsoftonline.com user.auth.xboxlive.com xsts.auth.xboxlive.com api.minecraftservices.com"
 
 gcc -shared -fPIC -o "$out/libuser32.so" "$here/user32.c"
+gcc -shared -fPIC -o "$out/libshell.so" "$here/shell.c" -ldl
 mcs -nologo -out:"$out/javaw.exe" "$here/javaw/Program.cs"
 
 if [ ! -f "$out/ca.crt" ]; then
@@ -34,6 +35,7 @@ trap 'kill $server 2>/dev/null || true' EXIT
 for _ in $(seq 50); do grep -q listening "$out/services.log" 2>/dev/null && break; sleep 0.2; done
 
 export LD_LIBRARY_PATH="$out${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+export LD_PRELOAD="$out/libshell.so"
 export BROWSER="$here/browser.sh"
 export MONO_IOMAP=all
 "$@"

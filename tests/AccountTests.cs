@@ -31,7 +31,7 @@ namespace FendaNix.Tests
             Ui.Click(Ui.Get<Control>(form, "accountAction"));
             await Task.Delay(300);
             await Ui.Until(() => Ui.Get<CancellationTokenSource?>(form, "authCancellation") == null, 60);
-            return Ui.Get<Label>(form, "accountStatus").Text;
+            return Ui.Get<Label>(form, "status").Text;
         }
 
         [Fact]
@@ -40,7 +40,7 @@ namespace FendaNix.Tests
             Ui.Run(async () =>
             {
                 var form = await Ui.Open();
-                Assert.Equal("Этот Microsoft-аккаунт не имеет подтверждённого доступа к Minecraft Java Edition. Проверь покупку или подписку Game Pass.", await SignIn(form));
+                Assert.Equal("Не удалось подключить Microsoft: Этот Microsoft-аккаунт не имеет подтверждённого доступа к Minecraft Java Edition. Проверь покупку или подписку Game Pass.", await SignIn(form));
                 Assert.Contains("https://login.microsoftonline.com/consumers/device?otc=", Ui.Log("FENDANIX_BROWSER_LOG"));
                 Assert.Empty(AccountStore.LoadAll());
 
@@ -49,7 +49,7 @@ namespace FendaNix.Tests
                 Ui.Answer(dialog => dialog.DialogResult = DialogResult.Cancel);
                 Ui.Click(Ui.Get<Control>(form, "accountAction"));
                 await Ui.Until(() => Ui.Get<CancellationTokenSource?>(form, "authCancellation") == null, 30);
-                Assert.Equal("Вход отменён. Сохранённые аккаунты не изменены.", Ui.Get<Label>(form, "accountStatus").Text);
+                Assert.Equal("Вход Microsoft отменён.", Ui.Get<Label>(form, "status").Text);
 
                 Ui.Get<TextBox>(form, "clientIdInput").Text = "not-a-guid";
                 Ui.Click(Ui.Get<Control>(form, "accountAction"));
@@ -65,7 +65,7 @@ namespace FendaNix.Tests
             {
                 Ui.Fault("", true);
                 var form = await Ui.Open();
-                Assert.Equal("Выбран Microsoft-аккаунт StubPlayer. Токены защищены Windows DPAPI.", await SignIn(form));
+                Assert.Equal("Microsoft-аккаунт добавлен: StubPlayer", await SignIn(form));
                 Ui.Fault("", false);
                 var picker = Ui.Get<ComboBox>(form, "accountPicker");
                 Assert.Equal("StubPlayer", picker.Items.Cast<AccountListItem>().Single().ToString());

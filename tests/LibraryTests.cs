@@ -107,13 +107,13 @@ namespace FendaNix.Tests
             {
                 OfflineAccountStore.SaveAll(new[] { "Steve_1" });
                 var form = await Ui.Open();
-                Ui.Get<TextBox>(form, "java").Text = Path.GetFullPath(Path.Combine("stubs", "out", "javaw.exe"));
+                Ui.Get<TextBox>(form, "java").Text = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/out/javaw.exe"));
                 Ui.Click(Ui.Get<Control>(form, "play"));
                 await Ui.Until(() => Ui.Get<Label>(form, "status").Text.StartsWith("Не удалось запустить"), 120);
                 // The game stand-in has no window under Mono, so the launcher's own wait ends.
                 Assert.Contains("закрылся до появления игрового окна", Ui.Get<Label>(form, "status").Text);
                 string[] command = Ui.Log("FENDANIX_GAME_LOG").Split('\n');
-                Assert.Equal("net.fabricmc.loader.impl.launch.knot.KnotClient", command[Array.IndexOf(command, "-cp") + 2]);
+                Assert.Equal("net.fabricmc.loader.impl.launch.knot.KnotClient", command[Array.IndexOf(command, "--username") - 1]);
                 Assert.Equal("Steve_1", command[Array.IndexOf(command, "--username") + 1]);
                 Assert.Equal("fabric-loader-0.16.5-1.21.1", command[Array.IndexOf(command, "--version") + 1]);
                 Assert.Equal("1.21.1", command[Array.IndexOf(command, "--assetIndex") + 1]);

@@ -322,8 +322,9 @@ namespace FendaNix.Core
         private static Dictionary<string, object> Parse(string text)
         {
             // Any deserialization failure or null result gives an empty dictionary, so callers see
-            // missing fields rather than exceptions.
-            try { return Json.Deserialize<Dictionary<string, object>>(text) ?? new Dictionary<string, object>(); }
+            // missing fields rather than exceptions. DeserializeObject gives arrays as object[] under
+            // Mono too, where Deserialize<Dictionary> gives ArrayList.
+            try { return Json.DeserializeObject(text) as Dictionary<string, object> ?? new Dictionary<string, object>(); }
             catch { return new Dictionary<string, object>(); }
         }
 
