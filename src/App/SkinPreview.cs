@@ -52,11 +52,12 @@ namespace FendaNix.App
         }
 
         /// <summary>
-        /// Shows the default Steve (classic arms) or Alex (slim arms) skin; a custom skin stays on
-        /// disk but is no longer the active one.
+        /// Shows the default Steve (classic arms) or Alex (slim arms) skin and forgets the stored
+        /// custom skin, so the next start shows the default one too.
         /// </summary>
         public void SetSkin(bool slim)
         {
+            try { File.Delete(StoredSkinPath); } catch { }
             Replace(DefaultSkin(slim));
             HasCustomSkin = false;
             ArmsSlim = slim;

@@ -1,0 +1,136 @@
+/*
+ * The skin job, and the rules the jobs rest on: nicknames, the Microsoft client ID, the Java
+ * archive checks, Fabric library data, skin files and version inheritance in Launch.
+ */
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using FendaNix.App;
+using FendaNix.Core;
+using FendaNix.Infrastructure;
+using Xunit;
+
+namespace FendaNix.Tests
+{
+    public class RuleTests
+    {
+        static string Picture(string name, int size, ImageFormat format)
+        {
+            string path = Path.Combine(Ui.Config, name);
+            using (var image = new Bitmap(size, size)) image.Save(path, format);
+            return path;
+        }
+
+        [Fact]
+        public void InstallsAndResetsTheSkinAcrossRestarts()
+        {
+            Ui.Run(async () =>
+            {
+                var form = await Ui.Open();
+                // A fully transparent texture leaves the 4th arm column empty: slim arms.
+                Ui.Get<SkinPreview>(form, "skinPreview").InstallCustomSkin(Picture("slim.png", 64, ImageFormat.Png));
+                form.Close();
+                form = await Ui.Open();
+                var preview = Ui.Get<SkinPreview>(form, "skinPreview");
+                Assert.True(preview.HasCustomSkin && preview.ArmsSlim);
+                Ui.Click(Ui.Get<Control>(form, "skinCard").Controls.OfType<AnimatedButton>().Single(b => b.Text == "СБРОСИТЬ"));
+                Assert.True(!preview.HasCustomSkin && preview.ArmsSlim);
+                Assert.Equal("Алекс · узкие руки", Ui.Get<Label>(form, "skinNameLabel").Text);
+                form.Close();
+                Assert.False(new SkinPreview().HasCustomSkin);
+            });
+        }
+
+        [Fact]
+        public void RefusesSkinsThatAreNotPng64()
+        {
+            Ui.Run(() =>
+            {
+                var preview = new SkinPreview();
+                preview.InstallCustomSkin(Picture("slim.png", 64, ImageFormat.Png));
+                string text = Path.Combine(Ui.Config, "text.png");
+                File.WriteAllText(text, "not an image");
+                Assert.Equal("Скин должен быть размером 64×64 пикселя, а этот файл 32×32.", Assert.Throws<InvalidDataException>(() => preview.InstallCustomSkin(Picture("small.png", 32, ImageFormat.Png))).Message);
+                Assert.Equal("Скин должен быть в формате PNG.", Assert.Throws<InvalidDataException>(() => preview.InstallCustomSkin(Picture("skin.bmp", 64, ImageFormat.Bmp))).Message);
+                Assert.Equal("Файл не является изображением PNG.", Assert.Throws<InvalidDataException>(() => preview.InstallCustomSkin(text)).Message);
+                Assert.True(preview.HasCustomSkin && new SkinPreview().HasCustomSkin);
+                return Task.CompletedTask;
+            });
+        }
+
+        [Fact]
+        public void KeepsOnlyValidDistinctNicknames()
+        {
+            Ui.Run(() =>
+            {
+                Assert.True(OfflineAccountStore.IsValidName("abc") && OfflineAccountStore.IsValidName("A_23456789012345"));
+                Assert.False(OfflineAccountStore.IsValidName("ab") || OfflineAccountStore.IsValidName("A_234567890123456") || OfflineAccountStore.IsValidName("Ivan Petrov") || OfflineAccountStore.IsValidName("Игрок"));
+                OfflineAccountStore.SaveAll(new[] { "Steve", "steve", "ab", "Alex_2" });
+                Assert.Equal(new[] { "Steve", "Alex_2" }, OfflineAccountStore.LoadAll().ToArray());
+                return Task.CompletedTask;
+            });
+        }
+
+        [Fact]
+        public void RefusesClientIdsThatAreNotKnownGuids()
+        {
+            Ui.Run(async () =>
+            {
+                var auth = new MicrosoftAuthService();
+                var wrong = await Assert.ThrowsAsync<InvalidOperationException>(() => auth.SignInAsync("not-a-guid", _ => { }, _ => { }, CancellationToken.None));
+                Assert.Equal("Укажи Microsoft OAuth Client ID в разделе «Аккаунт».", wrong.Message);
+                var unknown = await Assert.ThrowsAsync<InvalidOperationException>(() => auth.SignInAsync(Guid.NewGuid().ToString(), _ => { }, _ => { }, CancellationToken.None));
+                Assert.StartsWith("Microsoft не выдал код авторизации.", unknown.Message);
+            });
+        }
+
+        [Fact]
+        public void RefusesJavaArchivesThatFailTheChecks()
+        {
+            Ui.Run(async () =>
+            {
+                string runtimes = Path.Combine(Ui.Local, "FendaNix", "runtimes");
+                Ui.Fault("jre-hash", false);
+                var hash = await Assert.ThrowsAsync<InvalidDataException>(() => new JavaRuntimeService().InstallJava21Async(_ => { }));
+                Assert.Equal("Контрольная сумма JRE не совпала. Архив удалён, установка отменена.", hash.Message);
+                Assert.False(File.Exists(Path.Combine(runtimes, "temurin-jre21.zip")));
+
+                Ui.Fault("jre-escape", false);
+                var escape = await Assert.ThrowsAsync<InvalidDataException>(() => new JavaRuntimeService().InstallJava21Async(_ => { }));
+                Assert.Equal("Архив JRE содержит небезопасный путь.", escape.Message);
+                Assert.False(File.Exists(Path.Combine(runtimes, "escaped.txt")));
+            });
+        }
+
+        [Fact]
+        public void RefusesFabricProfilesWithBadLibraries()
+        {
+            Ui.Run(async () =>
+            {
+                Ui.Fault("fabric-library", false);
+                var fabric = new FabricService(new MinecraftService());
+                var error = await Assert.ThrowsAsync<InvalidOperationException>(() => fabric.InstallFendaNixAsync("1.21.1", Ui.Game, ClientModPackage.Extract(), _ => { }));
+                Assert.Equal("Неверные данные зависимости Fabric: net.fabricmc:broken:1.0", error.Message);
+            });
+        }
+
+        [Fact]
+        public void LaunchNeedsTheInheritedBaseVersion()
+        {
+            Ui.Run(() =>
+            {
+                string dir = Path.Combine(Ui.Game, "versions", "fabric-child");
+                Directory.CreateDirectory(dir);
+                File.WriteAllText(Path.Combine(dir, "fabric-child.json"), "{\"id\":\"fabric-child\",\"inheritsFrom\":\"1.21.1\"}");
+                var profile = new Profile { Version = "fabric-child", GameDirectory = Ui.Game, PlayerName = "Steve_1" };
+                Assert.Equal("Не найдена базовая Minecraft-версия для Fabric.", Assert.Throws<Exception>(() => new MinecraftService().Launch(profile)).Message);
+                return Task.CompletedTask;
+            });
+        }
+    }
+}
