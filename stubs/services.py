@@ -6,7 +6,7 @@ resources.download.minecraft.net), Fabric meta and maven (meta.fabricmc.net), Mo
 (api.modrinth.com), Adoptium (api.adoptium.net) and Microsoft/Xbox/game sign-in
 (login.microsoftonline.com, user.auth.xboxlive.com, xsts.auth.xboxlive.com,
 api.minecraftservices.com). One HTTPS server on 127.0.0.1:443 answers for all those names,
-dispatching on the Host header; setup.sh maps the names to this machine and makes the
+dispatching on the Host header; with-stubs.sh maps the names to this machine and makes the
 certificate trusted. All data are made up at start, with checksums computed from the bytes
 served. The account never owns a game licence: entitlements always come back empty.
 
