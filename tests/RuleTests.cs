@@ -33,14 +33,17 @@ namespace FendaNix.Tests
             {
                 var form = await Ui.Open();
                 // A fully transparent texture leaves the 4th arm column empty: slim arms.
-                Ui.Get<SkinPreview>(form, "skinPreview").InstallCustomSkin(Picture("slim.png", 64, ImageFormat.Png));
+                var installed = Ui.Get<SkinPreview>(form, "skinPreview");
+                installed.InstallCustomSkin(Picture("slim.png", 64, ImageFormat.Png));
+                Assert.True(installed.ArmsSlim);
                 form.Close();
                 form = await Ui.Open();
                 var preview = Ui.Get<SkinPreview>(form, "skinPreview");
-                Assert.True(preview.HasCustomSkin && preview.ArmsSlim);
+                Assert.True(preview.HasCustomSkin && !preview.ArmsSlim);
+                Assert.Equal("Мой скин · классические руки", Ui.Get<Label>(form, "skinNameLabel").Text);
                 Ui.Click(Ui.Get<Control>(form, "skinCard").Controls.OfType<AnimatedButton>().Single(b => b.Text == "СБРОСИТЬ"));
-                Assert.True(!preview.HasCustomSkin && preview.ArmsSlim);
-                Assert.Equal("Алекс · узкие руки", Ui.Get<Label>(form, "skinNameLabel").Text);
+                Assert.True(!preview.HasCustomSkin && !preview.ArmsSlim);
+                Assert.Equal("Стив · классический", Ui.Get<Label>(form, "skinNameLabel").Text);
                 form.Close();
                 Assert.False(new SkinPreview().HasCustomSkin);
             });

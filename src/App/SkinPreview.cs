@@ -3,8 +3,8 @@
  * Alex, or the user's own PNG) and paints a simple blocky figure from the texture's regions: head,
  * body, two arms 4 or 3 px wide and two legs. A 30 ms timer turns the figure about its vertical
  * axis; each part shows its front or back face and its side face, squeezed by the cosine and sine
- * of the angle. A custom skin is copied into the launcher's local data folder and loaded again
- * when the control is created, so it survives a restart.
+ * of the angle. A custom skin is copied into the launcher's local data folder and loaded again,
+ * with classic arms, when the control is created, so it survives a restart.
  */
 using System;
 using System.Drawing;
@@ -41,7 +41,7 @@ namespace FendaNix.App
                 ControlStyles.SupportsTransparentBackColor, true);
             skin = DefaultSkin(false);
             // A damaged stored file is ignored and the default skin stays.
-            try { if (File.Exists(StoredSkinPath)) { skin = ReadSkin(StoredSkinPath); HasCustomSkin = true; ArmsSlim = DetectSlim(skin); } } catch { }
+            try { if (File.Exists(StoredSkinPath)) { skin = ReadSkin(StoredSkinPath); HasCustomSkin = true; } } catch { }
             rotation.Tick += delegate
             {
                 angle += 0.03f;
