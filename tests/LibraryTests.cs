@@ -109,9 +109,10 @@ namespace FendaNix.Tests
                 var form = await Ui.Open();
                 Ui.Get<TextBox>(form, "java").Text = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/out/javaw.exe"));
                 Ui.Click(Ui.Get<Control>(form, "play"));
-                await Ui.Until(() => Ui.Get<Label>(form, "status").Text.StartsWith("Не удалось запустить"), 120);
-                // The game stand-in has no window under Mono, so the launcher's own wait ends.
-                Assert.Contains("закрылся до появления игрового окна", Ui.Get<Label>(form, "status").Text);
+                await Ui.Until(() => Ui.Get<Control>(form, "play").Enabled && GameTimeStore.LoadTicks() >= TimeSpan.FromSeconds(3).Ticks, 120);
+                // The game stand-in has no window under Mono, so the launcher's own wait ends; the
+                // Exited handler's report may reach the UI thread before or after that.
+                Assert.Matches("^Не удалось запустить: Minecraft закрылся до появления игрового окна|^Minecraft завершил работу\\.$", Ui.Get<Label>(form, "status").Text);
                 string[] command = Ui.Log("FENDANIX_GAME_LOG").Split('\n');
                 Assert.Equal("net.fabricmc.loader.impl.launch.knot.KnotClient", command[Array.IndexOf(command, "--username") - 1]);
                 Assert.Equal("Steve_1", command[Array.IndexOf(command, "--username") + 1]);
@@ -123,7 +124,6 @@ namespace FendaNix.Tests
                 Assert.EndsWith(Path.Combine("1.21.1", "1.21.1.jar"), classpath);
                 Assert.DoesNotContain("--demo", command);
                 Assert.Contains("-DFabricMcEmu= net.minecraft.client.main.Main ", command);
-                Assert.True(GameTimeStore.LoadTicks() >= TimeSpan.FromSeconds(3).Ticks);
                 form.Close();
                 var again = await Ui.Open();
                 Assert.NotEqual("Всего: 00:00:00", Ui.Get<Label>(again, "gameModeHint").Text);
@@ -173,6 +173,9 @@ namespace FendaNix.Tests
             Ui.Run(async () =>
             {
                 var form = await InstallClient();
+                // The search that follows the install ends first, as the search button is disabled
+                // while one runs and the tab then does not search again.
+                await Ui.Until(() => Ui.Get<Label>(form, "modsStatus").Text.StartsWith("Найдено модов: 4"));
                 Ui.Click(Ui.Get<NavigationTab>(form, "modsTab"));
                 var results = Ui.Get<FlowLayoutPanel>(form, "modResults");
                 Ui.Get<TextBox>(form, "modSearch").Text = "map";
