@@ -173,8 +173,8 @@ namespace FendaNix.Tests
             Ui.Run(async () =>
             {
                 var form = await InstallClient();
-                // The search that follows the install ends first, as the search button is disabled
-                // while one runs and the tab then does not search again.
+                // Waits for the search that follows the install: while it runs the search button is
+                // disabled, and once it has ended the tab does not search again.
                 await Ui.Until(() => Ui.Get<Label>(form, "modsStatus").Text.StartsWith("Найдено модов: 4"));
                 Ui.Click(Ui.Get<NavigationTab>(form, "modsTab"));
                 var results = Ui.Get<FlowLayoutPanel>(form, "modResults");
