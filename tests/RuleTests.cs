@@ -1,6 +1,7 @@
 /*
  * The skin job, and the rules the jobs rest on: nicknames, the Microsoft client ID, the Java
- * archive checks, Fabric library data, skin files and version inheritance in Launch.
+ * archive checks, Fabric library data, skin files, and version inheritance and the shared log in
+ * Launch.
  */
 using System;
 using System.Drawing;
@@ -125,15 +126,43 @@ namespace FendaNix.Tests
         [Fact]
         public void LaunchNeedsTheInheritedBaseVersion()
         {
-            Ui.Run(() =>
+            Ui.Run(() => Task.Run(() =>
             {
                 string dir = Path.Combine(Ui.Game, "versions", "fabric-child");
                 Directory.CreateDirectory(dir);
                 File.WriteAllText(Path.Combine(dir, "fabric-child.json"), "{\"id\":\"fabric-child\",\"inheritsFrom\":\"1.21.1\"}");
                 var profile = new Profile { Version = "fabric-child", GameDirectory = Ui.Game, PlayerName = "Steve_1" };
                 Assert.Equal("Не найдена базовая Minecraft-версия для Fabric.", Assert.Throws<Exception>(() => new MinecraftService().Launch(profile)).Message);
-                return Task.CompletedTask;
-            });
+
+                // A base with only the legacy argument string keeps it under a child whose game
+                // arguments are empty, as a Fabric profile's are.
+                string legacy = Path.Combine(Ui.Game, "versions", "1.12.2");
+                Directory.CreateDirectory(legacy);
+                File.WriteAllText(Path.Combine(legacy, "1.12.2.json"), "{\"id\":\"1.12.2\",\"mainClass\":\"net.minecraft.client.main.Main\",\"minecraftArguments\":\"--username ${auth_player_name} --version ${version_name}\"}");
+                File.WriteAllText(Path.Combine(legacy, "1.12.2.jar"), "jar");
+                File.WriteAllText(Path.Combine(dir, "fabric-child.json"), "{\"id\":\"fabric-child\",\"inheritsFrom\":\"1.12.2\",\"mainClass\":\"net.fabricmc.loader.impl.launch.knot.KnotClient\",\"arguments\":{\"game\":[],\"jvm\":[]}}");
+                profile.JavaPath = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/out/javaw.exe"));
+                new MinecraftService().Launch(profile).WaitForExit();
+                string[] command = Ui.Log("FENDANIX_GAME_LOG").Split('\n');
+                Assert.Contains("--username", command);
+                Assert.Equal("net.fabricmc.loader.impl.launch.knot.KnotClient", command[Array.IndexOf(command, "--username") - 1]);
+                Assert.Equal("Steve_1", command[Array.IndexOf(command, "--username") + 1]);
+                Assert.Equal("fabric-child", command[Array.IndexOf(command, "--version") + 1]);
+
+                // Launching again while a game started earlier writes output without pause to the
+                // shared log.
+                var service = new MinecraftService();
+                profile.Version = "1.12.2"; profile.JavaPath = Path.Combine(Ui.Config, "game-output.sh");
+                File.WriteAllText(profile.JavaPath, "#!/bin/sh\nexec yes\n");
+                System.Diagnostics.Process.Start("chmod", "+x " + profile.JavaPath).WaitForExit();
+                var writer = service.Launch(profile);
+                try
+                {
+                    profile.JavaPath = "/bin/true";
+                    for (int i = 0; i < 20; i++) service.Launch(profile).WaitForExit();
+                }
+                finally { writer.Kill(); writer.WaitForExit(); }
+            }));
         }
     }
 }

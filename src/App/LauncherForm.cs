@@ -436,9 +436,9 @@ namespace FendaNix.App
             searchModsButton.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             modsCard.Controls.Add(searchModsButton);
             searchModsButton.Click += async (s, e) => await SearchModsAsync(modSearch.Text.Trim());
-            // Enter runs the search; SuppressKeyPress stops the text box from beeping or inserting
-            // a line.
-            modSearch.KeyDown += async (s, e) => { if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; await SearchModsAsync(modSearch.Text.Trim()); } };
+            // Enter runs the search unless the search button is locked by a running search or mod
+            // install; SuppressKeyPress stops the text box from beeping or inserting a line.
+            modSearch.KeyDown += async (s, e) => { if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; if (searchModsButton.Enabled) await SearchModsAsync(modSearch.Text.Trim()); } };
             modsStatus = AddLabel(modsCard, "Загружаю каталог совместимых модов…", 28, 180, 820, 20, 9, false, muted);
             // Only visible while a search is running; its Left is set again by LayoutCards.
             modsSearchProgress = new MarqueeIndicator { Left = 890, Top = 185, Width = 180, Height = 6, Visible = false, Anchor = AnchorStyles.Top | AnchorStyles.Right };
@@ -477,7 +477,7 @@ namespace FendaNix.App
             modResults.SuspendLayout();
             // Removing controls does not dispose them, so each card is disposed first to free its
             // handles.
-            foreach (Control control in modResults.Controls) control.Dispose();
+            foreach (Control control in modResults.Controls.Cast<Control>().ToList()) control.Dispose();
             modResults.Controls.Clear();
             modResults.ResumeLayout();
             modsStatus.Text = "Ищу моды для Fabric · Minecraft " + baseVersion + "…";
@@ -1145,7 +1145,7 @@ namespace FendaNix.App
         {
             if (versionTiles == null) return;
             versionTiles.SuspendLayout();
-            foreach (Control item in versionTiles.Controls) item.Dispose();
+            foreach (Control item in versionTiles.Controls.Cast<Control>().ToList()) item.Dispose();
             versionTiles.Controls.Clear();
             List<VersionInfo> picks = list.Where(v => v.Installed).Take(2).ToList();
             VersionInfo? latest = list.FirstOrDefault(v => v.Type == "release" && !picks.Any(x => x.Id == v.Id));

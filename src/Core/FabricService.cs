@@ -58,10 +58,10 @@ namespace FendaNix.Core
             var serializer = Json;
             var loaderBody = await GetAsync(FabricMeta + "/loader/" + Uri.EscapeDataString(minecraftVersion));
             var loaders = Array(serializer.DeserializeObject(loaderBody));
-            // Takes the first entry whose nested loader object has a stable key, otherwise the
+            // Takes the first entry whose nested loader object is marked stable, otherwise the
             // first entry. With an empty list both paths give an empty dictionary, so
             // loaderVersion is empty and the next check throws.
-            var selected = loaders.Select(x => Dict(x)).FirstOrDefault(x => Dict(DictExt.GetValueOrDefault(x, "loader")).ContainsKey("stable")) ?? Dict(loaders.FirstOrDefault());
+            var selected = loaders.Select(x => Dict(x)).FirstOrDefault(x => Equals(DictExt.GetValueOrDefault(Dict(DictExt.GetValueOrDefault(x, "loader")), "stable"), true)) ?? Dict(loaders.FirstOrDefault());
             var loader = Dict(DictExt.GetValueOrDefault(selected, "loader"));
             var loaderVersion = Text(DictExt.GetValueOrDefault(loader, "version"));
             if (loaderVersion.Length == 0) throw new InvalidOperationException("Fabric не вернул доступную версию загрузчика.");
