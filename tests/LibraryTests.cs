@@ -107,7 +107,7 @@ namespace FendaNix.Tests
             {
                 OfflineAccountStore.SaveAll(new[] { "Steve_1" });
                 var form = await Ui.Open();
-                Ui.Get<TextBox>(form, "java").Text = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/out/javaw.exe"));
+                Ui.Get<TextBox>(form, "java").Text = Ui.GameStandIn;
                 Ui.Click(Ui.Get<Control>(form, "play"));
                 await Ui.Until(() => Ui.Get<Control>(form, "play").Enabled && GameTimeStore.LoadTicks() >= TimeSpan.FromSeconds(3).Ticks, 120);
                 // The game stand-in has no window under Mono, so the launcher's own wait ends; the

@@ -132,7 +132,8 @@ namespace FendaNix.Tests
                 Directory.CreateDirectory(dir);
                 File.WriteAllText(Path.Combine(dir, "fabric-child.json"), "{\"id\":\"fabric-child\",\"inheritsFrom\":\"1.21.1\"}");
                 var profile = new Profile { Version = "fabric-child", GameDirectory = Ui.Game, PlayerName = "Steve_1" };
-                Assert.Equal("Не найдена базовая Minecraft-версия для Fabric.", Assert.Throws<Exception>(() => new MinecraftService().Launch(profile)).Message);
+                var service = new MinecraftService();
+                Assert.Equal("Не найдена базовая Minecraft-версия для Fabric.", Assert.Throws<Exception>(() => service.Launch(profile)).Message);
 
                 // A base with only the legacy argument string keeps it under a child whose game
                 // arguments are empty, as a Fabric profile's are.
@@ -141,8 +142,8 @@ namespace FendaNix.Tests
                 File.WriteAllText(Path.Combine(legacy, "1.12.2.json"), "{\"id\":\"1.12.2\",\"mainClass\":\"net.minecraft.client.main.Main\",\"minecraftArguments\":\"--username ${auth_player_name} --version ${version_name}\"}");
                 File.WriteAllText(Path.Combine(legacy, "1.12.2.jar"), "jar");
                 File.WriteAllText(Path.Combine(dir, "fabric-child.json"), "{\"id\":\"fabric-child\",\"inheritsFrom\":\"1.12.2\",\"mainClass\":\"net.fabricmc.loader.impl.launch.knot.KnotClient\",\"arguments\":{\"game\":[],\"jvm\":[]}}");
-                profile.JavaPath = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/out/javaw.exe"));
-                new MinecraftService().Launch(profile).WaitForExit();
+                profile.JavaPath = Ui.GameStandIn;
+                service.Launch(profile).WaitForExit();
                 string[] command = Ui.Log("FENDANIX_GAME_LOG").Split('\n');
                 Assert.Contains("--username", command);
                 Assert.Equal("net.fabricmc.loader.impl.launch.knot.KnotClient", command[Array.IndexOf(command, "--username") - 1]);
@@ -151,7 +152,6 @@ namespace FendaNix.Tests
 
                 // Launching again while a game started earlier writes output without pause to the
                 // shared log.
-                var service = new MinecraftService();
                 profile.Version = "1.12.2"; profile.JavaPath = Path.Combine(Ui.Config, "game-output.sh");
                 File.WriteAllText(profile.JavaPath, "#!/bin/sh\nexec yes\n");
                 System.Diagnostics.Process.Start("chmod", "+x " + profile.JavaPath).WaitForExit();

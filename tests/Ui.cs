@@ -26,6 +26,8 @@ namespace FendaNix.Tests
         public static string Config => Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         public static string Local => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         public static string Game => Path.Combine(Config, ".minecraft");
+        /// <summary>The game stand-in built by stubs/with-stubs.sh.</summary>
+        public static string GameStandIn => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/out/javaw.exe"));
 
         static Ui()
         {
