@@ -32,10 +32,9 @@ namespace FendaNix.App
     {
         /// <summary>
         /// Shared palette: bg fills the window, input fills text boxes and combo boxes, muted is
-        /// used for secondary text and inactive tabs, and mint is the accent colour despite its
-        /// name.
+        /// used for secondary text and inactive tabs, and accent marks headings, badges and links.
         /// </summary>
-        readonly Color bg = Color.FromArgb(12, 13, 18), card = Color.FromArgb(20, 21, 28), input = Color.FromArgb(27, 28, 36), muted = Color.FromArgb(145, 147, 161), mint = Color.FromArgb(145, 124, 255);
+        readonly Color bg = Color.FromArgb(12, 13, 18), card = Color.FromArgb(20, 21, 28), input = Color.FromArgb(27, 28, 36), muted = Color.FromArgb(145, 147, 161), accent = Color.FromArgb(145, 124, 255);
         Image? backgroundImage;
         Image? launcherIconImage;
         Icon? launcherWindowIcon;
@@ -335,7 +334,7 @@ namespace FendaNix.App
 
             var userChip = new RoundedPanel { Width = 174, Height = 40, Top = 18, BackColor = Color.FromArgb(25, 22, 32), Radius = 18, Anchor = AnchorStyles.Top | AnchorStyles.Right };
             topbar.Controls.Add(userChip);
-            AddLabel(userChip, "●", 13, 11, 15, 18, 9, true, mint);
+            AddLabel(userChip, "●", 13, 11, 15, 18, 9, true, accent);
             sideName = AddLabel(userChip, profile.PlayerName, 33, 10, 124, 19, 9, true, Color.White);
             modeLabel = AddLabel(userChip, "АККАУНТ НЕ ПОДКЛЮЧЁН", 33, 25, 138, 14, 6, true, muted);
             // Keeps the user chip against the right edge and the account button to its left, but
@@ -345,14 +344,14 @@ namespace FendaNix.App
             userChip.Left = Math.Max(470, topbar.ClientSize.Width - userChip.Width - 16);
             accountButton.Left = Math.Max(620, userChip.Left - accountButton.Width - 12);
 
-            AddLabel(main, "FENDANIX  /  JAVA EDITION", 0, 0, 360, 18, 8, true, mint);
+            AddLabel(main, "FENDANIX  /  JAVA EDITION", 0, 0, 360, 18, 8, true, accent);
             pageTitle = AddLabel(main, "Библиотека Minecraft", 0, 22, 600, 36, 23, true, Color.White);
             pageSubtitle = AddLabel(main, "Твои версии, миры и игровой профиль", 1, 61, 600, 22, 9, false, Color.FromArgb(199, 205, 222));
 
             var onlineBadge = new RoundedPanel { Width = 162, Height = 34, Top = 8, BackColor = Color.FromArgb(27, 24, 34), Radius = 17, Anchor = AnchorStyles.Top | AnchorStyles.Right };
             main.Controls.Add(onlineBadge);
             onlineBadge.Left = Math.Max(0, main.ClientSize.Width - onlineBadge.Width);
-            modeBadgeLabel = AddLabel(onlineBadge, "●  ОНЛАЙН-АККАУНТ", 12, 8, 143, 19, 7, true, mint);
+            modeBadgeLabel = AddLabel(onlineBadge, "●  ОНЛАЙН-АККАУНТ", 12, 8, 143, 19, 7, true, accent);
             // Every resize of main re-runs LayoutCards, which sets all card widths from main's
             // width.
             main.Resize += (s, e) => { LayoutCards(); onlineBadge.Left = Math.Max(0, main.ClientSize.Width - onlineBadge.Width); };
@@ -386,7 +385,7 @@ namespace FendaNix.App
         /// </summary>
         void BuildPlayCard()
         {
-            AddLabel(playCard, "БИБЛИОТЕКА", 22, 18, 180, 18, 8, true, mint);
+            AddLabel(playCard, "БИБЛИОТЕКА", 22, 18, 180, 18, 8, true, accent);
             AddLabel(playCard, "Мои версии", 22, 40, 220, 28, 16, true, Color.White);
             AddLabel(playCard, "ВЫБРАТЬ ВЕРСИЮ", 22, 78, 160, 17, 7, true, muted);
             versions = new ComboBox { Left = 22, Top = 99, Width = 250, Height = 31, DropDownStyle = ComboBoxStyle.DropDownList, BackColor = input, ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 9F) };
@@ -417,7 +416,7 @@ namespace FendaNix.App
         /// </summary>
         void BuildModsCard()
         {
-            AddLabel(modsCard, "КАТАЛОГ FABRIC", 28, 20, 260, 18, 8, true, mint);
+            AddLabel(modsCard, "КАТАЛОГ FABRIC", 28, 20, 260, 18, 8, true, accent);
             AddLabel(modsCard, "Поиск модов Modrinth для выбранной версии", 29, 48, 520, 20, 9, false, muted);
             installClient = ActionButton("УСТАНОВИТЬ FENDANIX CLIENT", false, 720, 36, 270, 42);
             installClient.Anchor = AnchorStyles.Top | AnchorStyles.Right;
@@ -588,8 +587,8 @@ namespace FendaNix.App
             installStateLabel = AddLabel(infoCard, "Каталог версий обновляется при подключении к интернету.", 20, 247, 280, 55, 8, false, Color.FromArgb(202, 190, 201));
             var readyBox = new RoundedPanel { Left = 20, Top = 332, Width = 280, Height = 92, BackColor = Color.FromArgb(40, 30, 40), Radius = 12, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
             infoCard.Controls.Add(readyBox);
-            AddLabel(readyBox, "●", 14, 13, 16, 18, 9, true, mint);
-            offlineBoxTitle = AddLabel(readyBox, "ОНЛАЙН-АККАУНТ", 36, 12, 200, 17, 7, true, mint);
+            AddLabel(readyBox, "●", 14, 13, 16, 18, 9, true, accent);
+            offlineBoxTitle = AddLabel(readyBox, "ОНЛАЙН-АККАУНТ", 36, 12, 200, 17, 7, true, accent);
             offlineBoxText = AddLabel(readyBox, "Подключи Microsoft-аккаунт,\nчтобы играть на серверах.", 14, 38, 252, 42, 8, false, Color.FromArgb(211, 199, 210));
         }
 
@@ -603,7 +602,7 @@ namespace FendaNix.App
             microsoftAccountsPanel = new RoundedPanel { Left = 22, Top = 10, Width = 560, Height = 444, BackColor = Color.FromArgb(255, 23, 26, 38), Radius = 16 };
             personalAccountsPanel = new RoundedPanel { Left = 598, Top = 10, Width = 560, Height = 444, BackColor = Color.FromArgb(255, 23, 26, 38), Radius = 16 };
             accountCard.Controls.Add(microsoftAccountsPanel); accountCard.Controls.Add(personalAccountsPanel);
-            AddLabel(microsoftAccountsPanel, "MICROSOFT", 22, 18, 180, 18, 8, true, mint);
+            AddLabel(microsoftAccountsPanel, "MICROSOFT", 22, 18, 180, 18, 8, true, accent);
             AddLabel(microsoftAccountsPanel, "Microsoft-аккаунты", 22, 42, 470, 30, 18, true, Color.White);
             AddLabel(microsoftAccountsPanel, "Для серверов с проверкой Microsoft и лицензией Minecraft.", 22, 78, 500, 35, 8, false, muted);
             AddLabel(microsoftAccountsPanel, "OAUTH CLIENT ID", 22, 126, 240, 18, 8, true, muted);
@@ -611,7 +610,7 @@ namespace FendaNix.App
             // sign-in starts.
             clientIdInput = Input(microsoftAccountsPanel, profile.MicrosoftClientId, 22, 148, 500, 34);
             AddLabel(microsoftAccountsPanel, "Публичный ID приложения Microsoft. Секрет сюда не вводи.", 22, 185, 500, 19, 7, false, muted);
-            var registrationLink = new LinkLabel { Text = "Нет аккаунта Microsoft? Создать ↗", Left = 22, Top = 210, Width = 320, Height = 22, LinkColor = mint, ActiveLinkColor = Color.White, VisitedLinkColor = mint, BackColor = Color.Transparent, Font = new Font("Segoe UI", 8F, FontStyle.Bold), Cursor = Cursors.Hand, TextAlign = ContentAlignment.MiddleLeft, AutoSize = false };
+            var registrationLink = new LinkLabel { Text = "Нет аккаунта Microsoft? Создать ↗", Left = 22, Top = 210, Width = 320, Height = 22, LinkColor = accent, ActiveLinkColor = Color.White, VisitedLinkColor = accent, BackColor = Color.Transparent, Font = new Font("Segoe UI", 8F, FontStyle.Bold), Cursor = Cursors.Hand, TextAlign = ContentAlignment.MiddleLeft, AutoSize = false };
             microsoftAccountsPanel.Controls.Add(registrationLink);
             registrationLink.LinkClicked += (s, e) => OpenMicrosoftRegistration();
 
@@ -639,7 +638,7 @@ namespace FendaNix.App
             cancelAuthButton.Click += (s, e) => { if (authCancellation != null) authCancellation.Cancel(); };
             accountStatus = AddLabel(microsoftAccountsPanel, "Создай аккаунт Microsoft или войди в существующий. Для Java Edition нужна лицензия Minecraft.", 22, 348, 500, 34, 8, false, Color.FromArgb(204, 211, 229));
 
-            AddLabel(personalAccountsPanel, "ЛИЧНЫЕ АККАУНТЫ", 22, 18, 240, 18, 8, true, mint);
+            AddLabel(personalAccountsPanel, "ЛИЧНЫЕ АККАУНТЫ", 22, 18, 240, 18, 8, true, accent);
             AddLabel(personalAccountsPanel, "Вход по нику", 22, 42, 470, 30, 18, true, Color.White);
             AddLabel(personalAccountsPanel, "Создай личный игровой профиль и запускай Minecraft с выбранным ником.", 22, 78, 500, 38, 8, false, muted);
             AddLabel(personalAccountsPanel, "СОХРАНЁННЫЕ ЛИЧНЫЕ АККАУНТЫ", 22, 126, 360, 18, 8, true, muted);
@@ -668,7 +667,7 @@ namespace FendaNix.App
         /// </summary>
         void BuildSettingsCard()
         {
-            AddLabel(settingsCard, "ПЕРСОНАЛИЗАЦИЯ", 24, 22, 190, 18, 8, true, mint);
+            AddLabel(settingsCard, "ПЕРСОНАЛИЗАЦИЯ", 24, 22, 190, 18, 8, true, accent);
             AddLabel(settingsCard, "Папка и производительность", 24, 47, 420, 28, 16, true, Color.White);
             AddLabel(settingsCard, "ПАПКА ИГРЫ", 24, 105, 300, 18, 8, true, muted);
             folder = Input(settingsCard, profile.GameDirectory, 24, 128, 480, 36);
@@ -703,7 +702,7 @@ namespace FendaNix.App
         /// </summary>
         void BuildSkinCard()
         {
-            AddLabel(skinCard, "ПЕРСОНАЛИЗАЦИЯ", 28, 22, 240, 18, 8, true, mint);
+            AddLabel(skinCard, "ПЕРСОНАЛИЗАЦИЯ", 28, 22, 240, 18, 8, true, accent);
             AddLabel(skinCard, "Твой персонаж", 28, 46, 420, 32, 20, true, Color.White);
             AddLabel(skinCard, "Повернись и посмотри на модель со всех сторон", 29, 82, 500, 22, 9, false, muted);
             var previewFrame = new RoundedPanel { Left = 28, Top = 118, Width = 352, Height = 318, BackColor = Color.FromArgb(20, 25, 39), Radius = 18 };
@@ -1054,7 +1053,7 @@ namespace FendaNix.App
             Rectangle bounds = infoCard.ClientRectangle; if (bounds.Width < 1 || bounds.Height < 1) return;
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
             using (LinearGradientBrush cardShade = new LinearGradientBrush(bounds, Color.FromArgb(24, 23, 33), Color.FromArgb(17, 18, 25), 90F)) e.Graphics.FillRectangle(cardShade, bounds);
-            using (Pen divider = new Pen(Color.FromArgb(35, 145, 124, 255))) e.Graphics.DrawLine(divider, 20, 116, Math.Max(20, bounds.Width - 20), 116);
+            using (Pen divider = new Pen(Color.FromArgb(35, accent))) e.Graphics.DrawLine(divider, 20, 116, Math.Max(20, bounds.Width - 20), 116);
         }
 
         /// <summary>
@@ -1118,8 +1117,8 @@ namespace FendaNix.App
                 // The same list object has been changed in place; setting DataSource to null first
                 // forces the combo box to rebind and show the added items.
                 versions.DataSource = null; versions.DataSource = items;
-                var preferred2 = items.FirstOrDefault(v => v.Id == profile.Version) ?? items.FirstOrDefault(v => v.Type == "release") ?? items.FirstOrDefault();
-                if (preferred2 != null) versions.SelectedItem = preferred2;
+                var preferredAfterMerge = items.FirstOrDefault(v => v.Id == profile.Version) ?? items.FirstOrDefault(v => v.Type == "release") ?? items.FirstOrDefault();
+                if (preferredAfterMerge != null) versions.SelectedItem = preferredAfterMerge;
                 UpdateVersionHint();
                 RefreshVersionTiles(items);
                 // The count covers installed versions only, not catalogue entries.
@@ -1279,8 +1278,8 @@ namespace FendaNix.App
         {
             if (authCancellation != null) { authCancellation.Cancel(); return; }
             profile.MicrosoftClientId = clientIdInput.Text.Trim();
-            Guid finalId;
-            if (!Guid.TryParse(profile.MicrosoftClientId, out finalId))
+            Guid parsedClientId;
+            if (!Guid.TryParse(profile.MicrosoftClientId, out parsedClientId))
             {
                 accountStatus.Text = "Введи Client ID приложения Microsoft, затем запусти подключение.";
                 SetStatus("Нужен Microsoft OAuth Client ID.");
