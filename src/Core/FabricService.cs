@@ -55,9 +55,8 @@ namespace FendaNix.Core
             }
 
             progress("Получение актуального Fabric Loader…");
-            var serializer = Json;
             var loaderBody = await GetAsync(FabricMeta + "/loader/" + Uri.EscapeDataString(minecraftVersion));
-            var loaders = Array(serializer.DeserializeObject(loaderBody));
+            var loaders = Array(Json.DeserializeObject(loaderBody));
             // Takes the first entry whose nested loader object is marked stable, otherwise the
             // first entry. With an empty list both paths give an empty dictionary, so
             // loaderVersion is empty and the next check throws.

@@ -71,9 +71,8 @@ namespace FendaNix.Core
             info.UserCode = GetString(device, "user_code");
             info.VerificationUri = GetString(device, "verification_uri");
             info.Message = GetString(device, "message");
-            DeviceCodeInfo code = info;
-            if (string.IsNullOrWhiteSpace(code.UserCode) || string.IsNullOrWhiteSpace(code.VerificationUri)) throw new InvalidOperationException("Ответ Microsoft не содержит код или адрес подтверждения.");
-            showCode(code);
+            if (string.IsNullOrWhiteSpace(info.UserCode) || string.IsNullOrWhiteSpace(info.VerificationUri)) throw new InvalidOperationException("Ответ Microsoft не содержит код или адрес подтверждения.");
+            showCode(info);
 
             // The server's values are floored. An interval of 3 becomes 5, and an expires_in of 30
             // becomes 60. If a field is missing or not an integer, 5 and 900 are used.
@@ -203,10 +202,10 @@ namespace FendaNix.Core
             Dictionary<string, object> entitlements = await GetJsonAsync("https://api.minecraftservices.com/entitlements/mcstore", minecraftToken);
             bool owns = false;
             // An absent or non-array "items" leaves owns false, which is reported as no ownership.
-            object[] items2 = entitlements.ContainsKey("items") ? entitlements["items"] as object[] : null;
-            if (items2 != null)
+            object[] entitlementItems = entitlements.ContainsKey("items") ? entitlements["items"] as object[] : null;
+            if (entitlementItems != null)
             {
-                foreach (object raw in items2)
+                foreach (object raw in entitlementItems)
                 {
                     // A non-dictionary item becomes null. GetString returns "" for a null source,
                     // so such items are skipped.
