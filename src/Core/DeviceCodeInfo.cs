@@ -1,7 +1,6 @@
 /*
  * Data holder for a user code, verification URI and message.
  */
-using System.Web.Script.Serialization;
 
 namespace FendaNix.Core
 {

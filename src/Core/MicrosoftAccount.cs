@@ -2,8 +2,6 @@
  * Groups one signed-in account's values as public string fields that callers read and assign
  * directly, with no checks.
  */
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 
 namespace FendaNix.Core {
     public sealed class MicrosoftAccount {
