@@ -202,10 +202,10 @@ namespace FendaNix.Core
             Dictionary<string, object> entitlements = await GetJsonAsync("https://api.minecraftservices.com/entitlements/mcstore", minecraftToken);
             bool owns = false;
             // An absent or non-array "items" leaves owns false, which is reported as no ownership.
-            object[] entitlementItems = entitlements.ContainsKey("items") ? entitlements["items"] as object[] : null;
-            if (entitlementItems != null)
+            object[] items2 = entitlements.ContainsKey("items") ? entitlements["items"] as object[] : null;
+            if (items2 != null)
             {
-                foreach (object raw in entitlementItems)
+                foreach (object raw in items2)
                 {
                     // A non-dictionary item becomes null. GetString returns "" for a null source,
                     // so such items are skipped.
